@@ -160,6 +160,12 @@ public sealed partial record TerminalOptions(
     public void Save() => SaveTo(FilePath);
 
     /// <summary>
+    /// Before the first save there is no file, and the defaults apply.
+    /// </summary>
+    internal static TerminalOptions LoadFrom(string path) =>
+        File.Exists(path) ? JsonSerializer.Deserialize<TerminalOptions>(File.ReadAllText(path)) ?? new() : new();
+
+    /// <summary>
     /// CreateDirectory does nothing if the folder exists; it is needed on first save, before the
     /// "Terminal" folder is made.
     /// </summary>

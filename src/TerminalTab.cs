@@ -102,6 +102,14 @@ public sealed partial class TerminalTab : IDisposable, INotifyPropertyChanged
                 return new { action = pair.Key, key = KeyInterop.VirtualKeyFromKey(shortcut.Key), modifiers = (int)shortcut.Modifiers }; }) }));
     public TerminalTab(string? title) : this(TerminalProfile.PowerShell, false) { automaticTitle = title; }
     public TerminalTab(TerminalProfile profile, bool administrator = false) : this(profile, new ShellSession(profile, administrator)) { }
+    private TerminalTab(TerminalProfile profile, ShellSession session)
+    {
+        Profile = profile;
+        Session = session;
+        Session.Exited += ProcessExited;
+        Session.Completed += QueueCompletedTabClose;
+        PropertyChangedEventManager.AddHandler(Localization.Current, LanguageChanged, nameof(Localization.LanguageCode));
+    }
     private void ProcessExited(int code) => Host.Dispatcher.BeginInvoke(() => Notify("Process exited (code {0})", code));
     private void QueueCompletedTabClose()
     {
