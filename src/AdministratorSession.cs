@@ -2,6 +2,8 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
+using System.Security.AccessControl;
+using System.Security.Principal;
 
 namespace Terminal.App;
 
@@ -27,7 +29,12 @@ internal sealed class AdministratorSession(TerminalProfile profile, bool elevate
     public async Task StartAsync(int columns, int rows)
     {
         var name = "Terminal-" + Guid.NewGuid();
-        pipe = new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        // Only this user and an elevated administrator, who may be another account approving the
+        // prompt, may open the pipe; by default every user could take its one connection.
+        var security = new PipeSecurity();
+        security.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User!, PipeAccessRights.ReadWrite, AccessControlType.Allow));
+        security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
+        pipe = NamedPipeServerStreamAcl.Create(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, security);
         try
         {
             // Run off the calling thread because the shell start returns only once the UAC prompt is

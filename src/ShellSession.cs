@@ -147,7 +147,7 @@ public sealed class ShellSession : IDisposable
                               Path.GetFileNameWithoutExtension(command).ToLowerInvariant() is "powershell" or "pwsh";
             // Setup is injected only when the user's arguments don't already run a command or
             // file, since a second command switch would conflict with theirs.
-            if (powerShell && !Regex.IsMatch(arguments, @"(?i)(?:^|\s)-(?:command|encodedcommand|file|c|e|f)(?:\s|$)"))
+            if (powerShell && !Regex.IsMatch(arguments, @"(?i)(?:^|\s)-(?:command|encodedcommand|file|commandwithargs|c|e|ec|f|cwa)(?:\s|$)"))
             {
                 // Without -NoExit the shell would exit as soon as the encoded setup finishes.
                 if (!Regex.IsMatch(arguments, @"(?i)(?:^|\s)-noexit(?:\s|$)")) arguments += " -NoExit";
@@ -165,6 +165,9 @@ public sealed class ShellSession : IDisposable
                     "        [Console]::Write(([char]27).ToString() + ']133;D;' + $terminalCode + [char]7)\r\n" +
                     "    }\r\n" +
                     "    $global:__TerminalPromptSeen = $true\r\n" +
+                    // Sets $? back to the command's result, which the assignments above reset,
+                    // for a prompt that shows it.
+                    "    if (-not $terminalSuccess) { Write-Error 'failure' -ErrorAction Ignore }\r\n" +
                     "    & $global:__TerminalOriginalPrompt\r\n" +
                     "}";
                 // EncodedCommand expects Base64 of UTF-16LE text, which is what Encoding.Unicode
@@ -269,12 +272,17 @@ public sealed class ShellSession : IDisposable
         {
             using var reader = new StreamReader(output, new UTF8Encoding(false), false, 4096, leaveOpen: true);
             var buffer = new char[4096];
-            int count;
+            int count, kept = 0;
             // A zero-length read means the pipe closed, which happens once the pseudo console is
             // closed.
-            while ((count = await reader.ReadAsync(buffer)) > 0)
+            while ((count = await reader.ReadAsync(buffer.AsMemory(kept))) > 0)
             {
-                Output?.Invoke(new string(buffer, 0, count));
+                count += kept;
+                // A read can end between the halves of a surrogate pair; the high half waits for
+                // the next read, since a lone half would be sent on as U+FFFD.
+                kept = char.IsHighSurrogate(buffer[count - 1]) ? 1 : 0;
+                Output?.Invoke(new string(buffer, 0, count - kept));
+                buffer[0] = buffer[count - 1];
             }
 
             // After disposal the end-of-session notice is suppressed because nobody is listening.

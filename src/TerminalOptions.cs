@@ -160,10 +160,14 @@ public sealed partial record TerminalOptions(
     public void Save() => SaveTo(FilePath);
 
     /// <summary>
-    /// Before the first save there is no file, and the defaults apply.
+    /// Before the first save there is no file, and the defaults apply; so they do for a file that
+    /// is no longer JSON, such as one cut short by a save that never finished.
     /// </summary>
-    internal static TerminalOptions LoadFrom(string path) =>
-        File.Exists(path) ? JsonSerializer.Deserialize<TerminalOptions>(File.ReadAllText(path)) ?? new() : new();
+    internal static TerminalOptions LoadFrom(string path)
+    {
+        try { return File.Exists(path) ? JsonSerializer.Deserialize<TerminalOptions>(File.ReadAllText(path)) ?? new() : new(); }
+        catch (JsonException) { return new(); }
+    }
 
     /// <summary>
     /// CreateDirectory does nothing if the folder exists; it is needed on first save, before the

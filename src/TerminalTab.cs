@@ -190,8 +190,9 @@ public sealed partial class TerminalTab : IDisposable, INotifyPropertyChanged
         {
             if (disposed) return;
             ready.TrySetException(error);
-            // The error text replaces the view only if the view had already reached the host.
-            if (host.Content == view)
+            // The error text replaces the view in the host, or fills the host that the view has
+            // not reached yet.
+            if (host.Content == view || host.Content is null)
             {
                 var message = new TextBlock { TextWrapping = TextWrapping.Wrap };
                 Localization.Bind(message, TextBlock.TextProperty, "Could not start terminal: {0}", () => [error.Message]);
@@ -213,7 +214,8 @@ public sealed partial class TerminalTab : IDisposable, INotifyPropertyChanged
                 case "ready":
                     Columns = message.GetProperty("cols").GetInt32();
                     Rows = message.GetProperty("rows").GetInt32();
-                    if (IsAdministrator) WriteOutput($"[{Localization.Get("Waiting for Administrator approval…")}]\r\n");
+                    // An elevated Terminal starts Administrator shells without asking again.
+                    if (IsAdministrator && !ShellHost.IsAdministrator) WriteOutput($"[{Localization.Get("Waiting for Administrator approval…")}]\r\n");
                     // The shell starts only once the page knows its grid size, so the first output
                     // already fits the columns and rows.
                     await Session.StartAsync(message.GetProperty("cols").GetInt32(), message.GetProperty("rows").GetInt32());

@@ -25,10 +25,17 @@ public class TerminalOptionsTests
     }
 
     [Fact]
-    public void MissingFileGivesDefaults()
+    public void MissingOrDamagedFileGivesDefaults()
     {
         var options = TerminalOptions.LoadFrom(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "options.json"));
         Assert.Equal(new TerminalOptions(), options);
+        var damaged = Path.GetTempFileName();
+        try
+        {
+            File.WriteAllText(damaged, "{\"WidthPercent\": 7");
+            Assert.Equal(new TerminalOptions(), TerminalOptions.LoadFrom(damaged));
+        }
+        finally { File.Delete(damaged); }
         Assert.Equal("powershell", options.EffectiveProfiles[0].Id);
         Assert.True(options.IsAppearanceValid && options.IsProfilesValid && options.IsShortcutsValid && options.IsScrollbackValid);
     }
