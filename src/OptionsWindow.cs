@@ -24,7 +24,7 @@ public sealed class OptionsWindow : Window
     private readonly TextBlock memoryEstimate;
     private readonly TabItem historyPage;
     private readonly DispatcherTimer estimateTimer;
-    private readonly StackPanel keyboardPanel, appearancePanel, panel;
+    private readonly StackPanel keyboardPanel, appearancePanel, windowPanel;
     private readonly TextBox background, foreground, cursorColor, selectionColor;
     private readonly Border preview;
     private readonly TextBlock previewText, errorText;
@@ -42,7 +42,7 @@ public sealed class OptionsWindow : Window
         Icon = System.Windows.Media.Imaging.BitmapFrame.Create(new Uri("pack://application:,,,/Terminal.App;component/Assets/terminal.ico"));
         Width = 690; Height = 720; MinWidth = 420; MinHeight = 440;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        panel = new() { Margin = new Thickness(24) };
+        windowPanel = new() { Margin = new Thickness(24) };
         var root = new DockPanel { Margin = new(12) };
         Content = root;
         pages = new();
@@ -60,7 +60,7 @@ public sealed class OptionsWindow : Window
 
         appearancePanel = new() { Margin = new Thickness(18) };
         pages.Items.Add(new TabItem { Header = "Appearance", Content = new ScrollViewer { Content = appearancePanel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto } });
-        pages.Items.Add(new TabItem { Header = "Window", Content = new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto } });
+        pages.Items.Add(new TabItem { Header = "Window", Content = new ScrollViewer { Content = windowPanel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto } });
         keyboardPanel = new() { Margin = new Thickness(18) };
         pages.Items.Add(new TabItem { Header = "Keys", Content = new ScrollViewer { Content = keyboardPanel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto } });
         profiles = new(this.options);
@@ -98,19 +98,19 @@ public sealed class OptionsWindow : Window
         var help = new Button { Content="Show help", HorizontalAlignment=HorizontalAlignment.Left, Padding=new(12,5,12,5), Margin=new(0,12,0,0), IsEnabled=showHelp!=null };
         help.Click += (_,_) => showHelp?.Invoke(); startup.Children.Add(help);
 
-        var notifications = new StackPanel { Margin=new(18) };
-        historyPage=new TabItem { Header="History", Content=new ScrollViewer { Content=notifications, VerticalScrollBarVisibility=ScrollBarVisibility.Auto } };
+        var history = new StackPanel { Margin=new(18) };
+        historyPage=new TabItem { Header="History", Content=new ScrollViewer { Content=history, VerticalScrollBarVisibility=ScrollBarVisibility.Auto } };
         pages.Items.Add(historyPage);
-        notifications.Children.Add(new TextBlock { Text="Scrollback limit (lines, 0–1000000)", Margin=new(0,8,0,4) });
+        history.Children.Add(new TextBlock { Text="Scrollback limit (lines, 0–1000000)", Margin=new(0,8,0,4) });
         // Eight characters fit the seven digits of the largest allowed value plus one more, such
         // as a sign. Values out of range are still rejected by parsing.
         scrollback = new TextBox { Name="ScrollbackLines", Text=this.options.ScrollbackLines.ToString(CultureInfo.InvariantCulture), MaxLength=8 };
-        notifications.Children.Add(scrollback);
-        notifications.Children.Add(new TextBlock { Text="Each tab keeps at most this many history rows, plus the visible screen. Oldest rows are removed when the limit is reached. Wrapped text counts as multiple rows; 0 disables history.", TextWrapping=TextWrapping.Wrap, Margin=new(0,8,0,12) });
+        history.Children.Add(scrollback);
+        history.Children.Add(new TextBlock { Text="Each tab keeps at most this many history rows, plus the visible screen. Oldest rows are removed when the limit is reached. Wrapped text counts as multiple rows; 0 disables history.", TextWrapping=TextWrapping.Wrap, Margin=new(0,8,0,12) });
         memoryEstimate=new TextBlock { Name="ScrollbackMemoryEstimate", TextWrapping=TextWrapping.Wrap };
-        notifications.Children.Add(memoryEstimate);
-        notifications.Children.Add(new TextBlock { Text="Estimate for a full buffer in one tab. Memory grows as output arrives. Multiply by the number of full tabs; the shell and WebView2 use additional memory. Unicode sequences, attributes and resizing can increase usage beyond this estimate.", TextWrapping=TextWrapping.Wrap, Margin=new(0,12,0,0)});
-        notifications.Children.Add(new TextBlock { Text="Saving a lower limit immediately removes the oldest excess history in all tabs. Removed history cannot be restored by raising the limit.", TextWrapping=TextWrapping.Wrap, Margin=new(0,12,0,0)});
+        history.Children.Add(memoryEstimate);
+        history.Children.Add(new TextBlock { Text="Estimate for a full buffer in one tab. Memory grows as output arrives. Multiply by the number of full tabs; the shell and WebView2 use additional memory. Unicode sequences, attributes and resizing can increase usage beyond this estimate.", TextWrapping=TextWrapping.Wrap, Margin=new(0,12,0,0)});
+        history.Children.Add(new TextBlock { Text="Saving a lower limit immediately removes the oldest excess history in all tabs. Removed history cannot be restored by raising the limit.", TextWrapping=TextWrapping.Wrap, Margin=new(0,12,0,0)});
         scrollback.TextChanged += (_, _) => UpdateMemoryEstimate();
         estimateTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         // The estimate depends on the current terminal's columns and rows, which can change while
@@ -166,19 +166,19 @@ public sealed class OptionsWindow : Window
 
         width = AddSliderRow("Dropdown width",30,100,this.options.WidthPercent); height=AddSliderRow("Dropdown height",20,100,this.options.HeightPercent);
         width.Name="DropdownWidth"; height.Name="DropdownHeight";
-        panel.Children.Add(new TextBlock { Text="Drag the dropdown's right or bottom edge to resize it, or the bottom-right corner to change both. The dropdown stays centered and saves its size automatically.", TextWrapping=TextWrapping.Wrap, Margin=new(0,8,0,0) });
-        animation = new CheckBox { Content="Animate dropdown", IsChecked=this.options.Animate, Margin=new(0,20,0,16)}; panel.Children.Add(animation);
+        windowPanel.Children.Add(new TextBlock { Text="Drag the dropdown's right or bottom edge to resize it, or the bottom-right corner to change both. The dropdown stays centered and saves its size automatically.", TextWrapping=TextWrapping.Wrap, Margin=new(0,8,0,0) });
+        animation = new CheckBox { Content="Animate dropdown", IsChecked=this.options.Animate, Margin=new(0,20,0,16)}; windowPanel.Children.Add(animation);
         down=AddSliderRow("Slide-down duration",50,2000,this.options.SlideDownMilliseconds,"{0:0} ms",10); up=AddSliderRow("Slide-up duration",50,2000,this.options.SlideUpMilliseconds,"{0:0} ms",10);
         // The durations are disabled rather than hidden while animation is off, so their values
         // are kept and still saved.
         down.SetBinding(IsEnabledProperty,new Binding("IsChecked"){Source=animation}); up.SetBinding(IsEnabledProperty,new Binding("IsChecked"){Source=animation});
-        panel.Children.Add(new TextBlock { Text="Lower duration = faster. Higher duration = slower.", Margin=new(0,8,0,16)});
-        panel.Children.Add(new TextBlock { Text="When dropdown loses focus", Margin=new(0,12,0,4) });
+        windowPanel.Children.Add(new TextBlock { Text="Lower duration = faster. Higher duration = slower.", Margin=new(0,8,0,16)});
+        windowPanel.Children.Add(new TextBlock { Text="When dropdown loses focus", Margin=new(0,12,0,4) });
         focusBehavior = CreateChoiceBox(new LocalizedChoice("keep", "Keep visible above other windows"),
             new LocalizedChoice("hide", "Slide up and hide"));
         // The stored flag is a bool, while the choice box uses the string values "hide" and
         // "keep".
-        focusBehavior.SelectedValue=this.options.HideOnFocusLoss?"hide":"keep"; panel.Children.Add(focusBehavior);
+        focusBehavior.SelectedValue=this.options.HideOnFocusLoss?"hide":"keep"; windowPanel.Children.Add(focusBehavior);
 
         var buttons=new StackPanel { Orientation=Orientation.Horizontal, HorizontalAlignment=HorizontalAlignment.Right, Margin=new(0,12,0,0) };
         var save=new Button { Content="Save", IsDefault=true, Padding=new(16,6,16,6) };
@@ -186,20 +186,19 @@ public sealed class OptionsWindow : Window
         save.Click += (_,_) =>
         {
             // The history limit is checked first. It is the only field parsed from free text, and
-            // the TerminalOptions constructor below needs an int. The range 0–1000000 must stay
-            // equal to the one in TryReadScrollbackLines, or the memory estimate would accept
-            // values that Save rejects.
-            if(!int.TryParse(scrollback.Text,NumberStyles.Integer,CultureInfo.InvariantCulture,out int scrollbackLines)||scrollbackLines is < 0 or > 1000000)
+            // the TerminalOptions constructor below needs an int. The range must stay equal to the
+            // one in TryReadScrollbackLines, or the memory estimate would accept values that Save
+            // rejects.
+            if(!int.TryParse(scrollback.Text,NumberStyles.Integer,CultureInfo.InvariantCulture,out int scrollbackLines)||scrollbackLines is < 0 or > TerminalOptions.MaximumScrollbackLines)
             { pages.SelectedItem=historyPage; scrollback.Focus(); return; }
-            double w=width.Value,h=height.Value,sd=down.Value,su=up.Value,size=fontSize.Value,opacity=backgroundOpacity.Value;
             // The arguments are positional and must follow the TerminalOptions constructor order
             // exactly. Many neighbours are strings or doubles, so a swap would still compile. The
             // "hide" behaviour is read as SelectedIndex 1, which relies on "keep" being listed
             // first in focusBehavior.
-            var options = new TerminalOptions(w,h,animation.IsChecked==true,sd,su,font.Text.Trim(),size,background.Text,foreground.Text,cursorColor.Text,selectionColor.Text,(string)cursorStyle.SelectedValue!,blink.IsChecked==true,lineHeight.Value,(string)fontWeight.SelectedValue!,focusBehavior.SelectedIndex==1,toggleKey.Text.Trim(),optionsKey.Text.Trim(),previousKey.Text.Trim(),nextKey.Text.Trim(),moveLeftKey.Text.Trim(),moveRightKey.Text.Trim(),profiles.GetProfiles(),profiles.DefaultProfileId,attentionSound.IsChecked==true,(string)startupMode.SelectedValue!,windowsNotifications.IsChecked==true,notifyStart.IsChecked==true,showHelpStart.IsChecked==true,processNames.IsChecked==true,attentionIcon.IsChecked==true,newAdministratorKey.Text.Trim(),newAdministratorWindowKey.Text.Trim(),administratorTabClick.Text.Trim(),administratorWindowClick.Text.Trim(),(string)language.SelectedValue!,opacity,scrollbackLines,closeTabOnExit.IsChecked==true);
+            var options = new TerminalOptions(width.Value,height.Value,animation.IsChecked==true,down.Value,up.Value,font.Text.Trim(),fontSize.Value,background.Text,foreground.Text,cursorColor.Text,selectionColor.Text,(string)cursorStyle.SelectedValue!,blink.IsChecked==true,lineHeight.Value,(string)fontWeight.SelectedValue!,focusBehavior.SelectedIndex==1,toggleKey.Text.Trim(),optionsKey.Text.Trim(),previousKey.Text.Trim(),nextKey.Text.Trim(),moveLeftKey.Text.Trim(),moveRightKey.Text.Trim(),profiles.GetProfiles(),profiles.DefaultProfileId,attentionSound.IsChecked==true,(string)startupMode.SelectedValue!,windowsNotifications.IsChecked==true,notifyStart.IsChecked==true,showHelpStart.IsChecked==true,processNames.IsChecked==true,attentionIcon.IsChecked==true,newAdministratorKey.Text.Trim(),newAdministratorWindowKey.Text.Trim(),administratorTabClick.Text.Trim(),administratorWindowClick.Text.Trim(),(string)language.SelectedValue!,backgroundOpacity.Value,scrollbackLines,closeTabOnExit.IsChecked==true);
             if(!options.IsAppearanceValid)
             {
-                Localization.Bind(errorText,TextBlock.TextProperty,"Enter a font name and valid colors in #RRGGBB format.",null);
+                Localization.Bind(errorText,TextBlock.TextProperty,"Enter a font name and valid colors in #RRGGBB format.");
                 // Index 1 is the Appearance tab. The order of pages.Items.Add in this constructor
                 // is General 0, Appearance 1, Window 2, Keys 3, Profiles 4.
                 pages.SelectedIndex=1; return;
@@ -245,11 +244,12 @@ public sealed class OptionsWindow : Window
     /// </summary>
     internal static ComboBox CreateChoiceBox(params LocalizedChoice[] values)
     {
-        var c = new ComboBox();
-        c.ItemsSource = values;
-        c.DisplayMemberPath = nameof(LocalizedChoice.Label);
-        c.SelectedValuePath = nameof(LocalizedChoice.Value);
-        return c;
+        return new ComboBox
+        {
+            ItemsSource = values,
+            DisplayMemberPath = nameof(LocalizedChoice.Label),
+            SelectedValuePath = nameof(LocalizedChoice.Value)
+        };
     }
     private void AddSectionLabel(string text) => appearancePanel.Children.Add(new TextBlock { Text=text, Margin=new(0,10,0,5) });
     private TextBox AddColorPicker(string label,string value)
@@ -280,14 +280,14 @@ public sealed class OptionsWindow : Window
         previewText.FontSize=fontSize.Value; previewText.FontWeight=(string)fontWeight.SelectedValue=="bold"?FontWeights.Bold:FontWeights.Normal; previewText.LineHeight=fontSize.Value*1.3*lineHeight.Value;
     }
     private bool TryReadScrollbackLines(out int value)
-        => int.TryParse(scrollback.Text,NumberStyles.Integer,CultureInfo.InvariantCulture,out value)&&value is >=0 and <=1000000;
+        => int.TryParse(scrollback.Text,NumberStyles.Integer,CultureInfo.InvariantCulture,out value)&&value is >=0 and <=TerminalOptions.MaximumScrollbackLines;
 
     private void UpdateMemoryEstimate()
     {
         // Invalid input replaces the estimate with the range hint instead of showing a stale
         // number.
         if(!TryReadScrollbackLines(out int lines))
-        { Localization.Bind(memoryEstimate,TextBlock.TextProperty,"Enter a whole number from 0 to 1000000.",null); return; }
+        { Localization.Bind(memoryEstimate,TextBlock.TextProperty,"Enter a whole number from 0 to 1000000."); return; }
         Localization.Bind(memoryEstimate,TextBlock.TextProperty,
             "At {0:N0} history rows and {1} columns: base buffer ≈ {2:N1} MiB. Planning estimate ≈ {3:N0}–{4:N0} MiB per tab.",
             () => {
@@ -317,11 +317,11 @@ public sealed class OptionsWindow : Window
     /// </summary>
     private Slider AddSliderRow(string label,double min,double max,double value,string format="{0:0}%",double step=5)
     {
-        panel.Children.Add(new TextBlock { Text=label, Margin=new(0,12,0,8) });
+        windowPanel.Children.Add(new TextBlock { Text=label, Margin=new(0,12,0,8) });
         var slider=new Slider{Minimum=min,Maximum=max,Value=value,TickFrequency=step,IsSnapToTickEnabled=true,AutoToolTipPlacement=System.Windows.Controls.Primitives.AutoToolTipPlacement.BottomRight};
-        panel.Children.Add(slider);
+        windowPanel.Children.Add(slider);
         var valueText=new TextBlock(); valueText.SetBinding(TextBlock.TextProperty,new Binding("Value"){Source=slider,StringFormat=format});
-        panel.Children.Add(valueText); return slider;
+        windowPanel.Children.Add(valueText); return slider;
     }
     /// <summary>
     /// This keeps the sliders in step when the dropdown is resized by dragging its edges while the
