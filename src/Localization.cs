@@ -20,7 +20,7 @@ internal sealed class Localization : INotifyPropertyChanged
     public string LanguageCode { get; private set; } = "en";
     public event PropertyChangedEventHandler? PropertyChanged;
     public event EventHandler? Changed;
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, EntryPoint = "GetUserDefaultUILanguage")]
+    [DllImport("kernel32.dll")]
     private static extern ushort GetUserDefaultUILanguage();
     private static readonly Dictionary<string, string> Russian = LoadRussian();
 
@@ -100,7 +100,7 @@ internal sealed class Localization : INotifyPropertyChanged
             Translate(AutomationProperties.NameProperty);
         }
         // Only the logical tree is walked, so content created by templates is not reached here.
-        foreach (DependencyObject parent in LogicalTreeHelper.GetChildren(root).OfType<DependencyObject>()) TranslateUi(parent);
+        foreach (DependencyObject child in LogicalTreeHelper.GetChildren(root).OfType<DependencyObject>()) TranslateUi(child);
     }
     private sealed class TextConverter(string text, Func<object[]>? arguments) : IValueConverter
     {
