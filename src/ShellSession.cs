@@ -144,7 +144,7 @@ public sealed class ShellSession : IDisposable
             ProcessName = Path.GetFileNameWithoutExtension(command);
             var arguments = profile.Arguments;
             bool powerShell = profile.ShellIntegration &&
-                              Path.GetFileNameWithoutExtension(command).ToLowerInvariant() is "powershell" or "pwsh";
+                              ProcessName.ToLowerInvariant() is "powershell" or "pwsh";
             // Setup is injected only when the user's arguments don't already run a command or
             // file, since a second command switch would conflict with theirs.
             if (powerShell && !Regex.IsMatch(arguments, @"(?i)(?:^|\s)-(?:command|encodedcommand|file|commandwithargs|c|e|ec|f|cwa)(?:\s|$)"))

@@ -218,7 +218,7 @@ public sealed partial class TerminalTab : IDisposable, INotifyPropertyChanged
                     if (IsAdministrator && !ShellHost.IsAdministrator) WriteOutput($"[{Localization.Get("Waiting for Administrator approval…")}]\r\n");
                     // The shell starts only once the page knows its grid size, so the first output
                     // already fits the columns and rows.
-                    await Session.StartAsync(message.GetProperty("cols").GetInt32(), message.GetProperty("rows").GetInt32());
+                    await Session.StartAsync(Columns, Rows);
                     if (disposed) return;
                     if (Session.ProcessName is { } processName)
                     {
